@@ -207,10 +207,16 @@ namespace ScanAlignRhino.UI
 
         void ReapplyDarkTheme()
         {
-            // ControlObject is a WPF window only on the WPF backend. Elsewhere the cast throws,
-            // and the theme is then skipped.
-            try { DarkTheme.ApplyTo((System.Windows.Window)ControlObject); } catch { }
+            // ControlObject is a WPF window only on the WPF backend. Elsewhere the cast throws, or,
+            // where the WPF assemblies are missing, loading ApplyWpfTheme does, and the theme is
+            // then skipped.
+            try { ApplyWpfTheme(); } catch { }
         }
+
+        // Kept out of line so that a missing WPF fails when this method is compiled, inside the
+        // caller's try, not in the caller itself.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        void ApplyWpfTheme() => DarkTheme.ApplyTo((System.Windows.Window)ControlObject);
 
         void UpdateLanguageHighlight()
         {
