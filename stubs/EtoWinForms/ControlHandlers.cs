@@ -271,6 +271,15 @@ namespace EtoWinForms
         public bool AlwaysShowMnemonic { get => false; set { } }
     }
 
+    /// <summary>Mono's NumericUpDown asks for, and takes, a height of a few pixels; this one keeps its text's.</summary>
+    internal sealed class Stepper : SWF.NumericUpDown
+    {
+        public override SD.Size GetPreferredSize(SD.Size proposedSize) => new SD.Size(Width, PreferredHeight);
+
+        protected override void SetBoundsCore(int x, int y, int width, int height, SWF.BoundsSpecified specified) =>
+            base.SetBoundsCore(x, y, width, Math.Max(height, PreferredHeight), specified);
+    }
+
     public class NumericStepperHandler : ControlHandler<SWF.NumericUpDown, NumericStepper, NumericStepper.ICallback>, NumericStepper.IHandler
     {
         // NumericUpDown throws outside its range, so the wanted value is kept and clamped whenever
@@ -279,7 +288,7 @@ namespace EtoWinForms
 
         public NumericStepperHandler()
         {
-            Control = new SWF.NumericUpDown { Minimum = decimal.MinValue, Maximum = decimal.MaxValue };
+            Control = new Stepper { Minimum = decimal.MinValue, Maximum = decimal.MaxValue };
             Control.ValueChanged += (s, e) => Callback.OnValueChanged(Widget, EventArgs.Empty);
         }
 
