@@ -318,7 +318,7 @@ namespace EtoWinForms
         public void Append(string text, bool scrollToCursor)
         {
             Control.AppendText(text);
-            if (scrollToCursor) Control.ScrollToCaret();
+            if (scrollToCursor) ScrollToEnd();
         }
 
         public bool ReadOnly { get => Control.ReadOnly; set => Control.ReadOnly = value; }
