@@ -110,9 +110,11 @@ namespace RhinoHost
                 Console.WriteLine(Doc.Undo() ? "Undo done." : "Nothing to undo.");
                 Doc.Views.Redraw();
             }
-            else if (words[0].Equals("Delete", StringComparison.OrdinalIgnoreCase) && words.Length == 2 && Numbered(words[1]) is RhinoObject obj)
+            else if (words[0].Equals("Delete", StringComparison.OrdinalIgnoreCase) && words.Length == 2)
             {
-                Doc.Objects.Delete(obj.Id, true);
+                var obj = Numbered(words[1]);
+                if (obj == null) Console.WriteLine("No object " + words[1] + ".");
+                else Doc.Objects.Delete(obj.Id, true);
                 Doc.Views.Redraw();
             }
             else if (words[0].Equals("Exit", StringComparison.OrdinalIgnoreCase))
