@@ -81,7 +81,7 @@ namespace EtoWinForms
             get => Control.Font == null ? null : new Font(new FontHandler(Control.Font));
             set { if (value != null) Control.Font = (SD.Font)value.ControlObject; }
         }
-        public virtual string Text { get => Control.Text; set => Control.Text = value; }
+        public string Text { get => Control.Text; set => Control.Text = value; }
         public Color TextColor { get => Control.ForeColor.ToEto(); set => Control.ForeColor = value.ToSD(); }
     }
 

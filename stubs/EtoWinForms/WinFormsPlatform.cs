@@ -108,7 +108,6 @@ namespace EtoWinForms
         public void SendToBack() => Control.SendToBack();
         public void SetOwner(Window owner) { if (owner != null) Control.Owner = (SWF.Form)owner.ControlObject; }
 
-        public override string Text { get => Control.Text; set => Control.Text = value; }
         public string Title { get => Control.Text; set => Control.Text = value; }
         public bool Resizable
         {

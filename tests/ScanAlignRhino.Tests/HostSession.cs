@@ -51,6 +51,7 @@ namespace ScanAlignRhino.Tests
 
         public Form OpenForm() => (Form)typeof(ScanAlignCommand).GetField("_form", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ScanAlignCommand.Instance);
 
+        /// <summary>The button showing Localization.T(key); "IT" and "EN" are no keys and show themselves.</summary>
         public Button Button(string key) => Ui(() => Form.Children.OfType<Button>().Single(b => b.Text == Localization.T(key)));
         public string Label(string prefixKey) => Ui(() => Form.Children.OfType<Label>().Select(l => l.Text).First(t => t.StartsWith(Localization.T(prefixKey).Substring(0, 6))));
         public string Status => Ui(() => Form.Children.OfType<Label>().Select(l => l.Text).First(t => t.StartsWith(Localization.T("StatusReady").Substring(0, 6))));

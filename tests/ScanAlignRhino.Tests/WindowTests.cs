@@ -48,13 +48,13 @@ namespace ScanAlignRhino.Tests
             using var s = new HostSession();
             s.Click("PresetVeloce");
             Assert.Equal("Allineamento scansioni", HostSession.Ui(() => s.Form.Title));
-            HostSession.Ui(() => s.Form.Children.OfType<Button>().Single(b => b.Text == "EN").PerformClick());
+            s.Click("EN");
             Assert.Equal("Scan Alignment", HostSession.Ui(() => s.Form.Title));
             Assert.Equal("Fast", s.Button("PresetVeloce").Text);
             Assert.Equal("Status: Ready", s.Status);
             Assert.Equal("Target: (none)", s.Label("TargetPrefix"));
-            var en = HostSession.Ui(() => s.Form.Children.OfType<Button>().Single(b => b.Text == "EN"));
-            var it = HostSession.Ui(() => s.Form.Children.OfType<Button>().Single(b => b.Text == "IT"));
+            var en = s.Button("EN");
+            var it = s.Button("IT");
             Assert.True(HostSession.Ui(() => en.Font.Bold && !it.Font.Bold));
         }
 
@@ -82,7 +82,7 @@ namespace ScanAlignRhino.Tests
             string deviation = s.Label("DeviationTemplate");
             Assert.Contains("prima", deviation);
             // The deviation line is rendered again in the new language.
-            HostSession.Ui(() => s.Form.Children.OfType<Button>().Single(b => b.Text == "EN").PerformClick());
+            s.Click("EN");
             Assert.StartsWith("Deviation from target", s.Label("DeviationTemplate"));
             Assert.True(s.Button("RestoreButton").Enabled);
         }
