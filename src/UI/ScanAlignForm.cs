@@ -34,9 +34,14 @@ namespace ScanAlignRhino.UI
         string _sourceDescription;
         /// <summary>
         /// Last successful result, kept so it can be re-rendered when the language changes. Null
-        /// when nothing is aligned.
+        /// when nothing is aligned, and from the start of the next run.
         /// </summary>
         AlignmentResult _lastResult;
+        /// <summary>
+        /// Message of the last run or restore when it failed, re-rendered like _lastResult. Null
+        /// otherwise.
+        /// </summary>
+        string _lastError;
 
         /// <summary>
         /// Must match the preset highlighted by UpdatePresetHighlight at startup.
@@ -242,12 +247,20 @@ namespace ScanAlignRhino.UI
             _alignButton.Text = Localization.T("AlignButton");
             _restoreButton.Text = Localization.T("RestoreButton");
 
-            // Re-formats the last result in the new language. Without a result the status falls
-            // back to the ready text.
+            // Re-formats the last result, the running state or the last error in the new language.
+            // Without any of them the status falls back to the ready text.
             if (_lastResult != null)
             {
                 _statusLabel.Text = string.Format(Localization.T("StatusDone"), _lastResult.Rms, _lastResult.Median, _lastResult.P95, _lastResult.ElapsedSeconds);
                 _deviationLabel.Text = string.Format(Localization.T("DeviationTemplate"), _lastResult.DeviationPercentBefore, _lastResult.DeviationPercentAfter);
+            }
+            else if (!_alignButton.Enabled)
+            {
+                _statusLabel.Text = Localization.T("StatusRunning");
+            }
+            else if (_lastError != null)
+            {
+                _statusLabel.Text = string.Format(Localization.T("StatusError"), _lastError);
             }
             else
             {
@@ -356,6 +369,8 @@ namespace ScanAlignRhino.UI
             _statusLabel.Text = Localization.T("StatusRunning");
             _statusLabel.TextColor = TextMain;
             _deviationLabel.Text = string.Empty;
+            _lastResult = null;
+            _lastError = null;
             _logArea.Text = string.Empty;
 
             var settings = AlignmentSettings.ForPreset(_selectedPreset);
@@ -421,6 +436,7 @@ namespace ScanAlignRhino.UI
             }
             catch (Exception ex)
             {
+                _lastError = ex.Message;
                 _statusLabel.Text = string.Format(Localization.T("StatusError"), ex.Message);
                 _statusLabel.TextColor = ErrorColor;
             }
@@ -461,14 +477,24 @@ namespace ScanAlignRhino.UI
             restoredGeometry.Transform(inverse);
 
             uint undoSerial = doc.BeginUndoRecord("Ripristina allineamento scansioni (ScanAlign)");
-            ReplaceGeometry(doc, _currentSourceId.Value, restoredGeometry);
+            bool replaced = ReplaceGeometry(doc, _currentSourceId.Value, restoredGeometry);
             doc.EndUndoRecord(undoSerial);
+            // A refused replace keeps the matrix, so Restore can be tried again.
+            if (!replaced)
+            {
+                _lastResult = null;
+                _lastError = Localization.T("ErrorReplaceFailed");
+                _statusLabel.Text = string.Format(Localization.T("StatusError"), _lastError);
+                _statusLabel.TextColor = ErrorColor;
+                return;
+            }
             doc.Views.Redraw();
 
             _restoreButton.Enabled = false;
             _lastAppliedMatrix = null;
             // Clearing the state allows only one restore per alignment.
             _lastResult = null;
+            _lastError = null;
             _deviationLabel.Text = string.Empty;
             _statusLabel.Text = Localization.T("StatusRestored");
             _statusLabel.TextColor = Accent;

@@ -171,9 +171,15 @@ namespace ScanAlignRhino.Tests
             s.Pick(true, "1");
             s.Pick(false, "2");
             s.Click("PresetVeloce");
+            s.Align();
+            // A language switch during the next run and after its failure shows that run, not the last result.
             s.Click("AlignButton");
+            s.Click("EN");
+            Assert.DoesNotContain(HostSession.Ui(() => s.Form.Children.OfType<Label>().Select(l => l.Text).ToArray()), t => t.StartsWith("Deviation"));
             HostSession.Ui(() => s.Host.Execute("Delete 2"));
-            Assert.Equal("Stato: ERRORE — L'oggetto SOURCE non e' piu' nel documento (e' stato eliminato?).", s.Align());
+            Assert.Equal("Status: ERROR — The SOURCE object is no longer in the document (was it deleted?).", s.Align());
+            s.Click("IT");
+            Assert.Equal("Stato: ERRORE — The SOURCE object is no longer in the document (was it deleted?).", s.Status);
 
             s.Pick(false, "1");
             s.Align();
