@@ -50,7 +50,9 @@ namespace ScanAlignRhino.UI
         }
 
         // Button template that reads Background/Foreground/BorderBrush/Padding from the control's
-        // own properties, with hover, pressed and disabled states.
+        // own properties, with hover, pressed and disabled states. The disabled text colour is set
+        // on the border, whose content inherits it, because the button's local Foreground outranks
+        // a trigger on the button itself.
         private static readonly ControlTemplate ButtonTemplate = (ControlTemplate)XamlReader.Parse(@"
 <ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'
                   xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'
@@ -70,7 +72,7 @@ namespace ScanAlignRhino.UI
     </Trigger>
     <Trigger Property='IsEnabled' Value='False'>
       <Setter TargetName='bd' Property='Background' Value='#232323'/>
-      <Setter Property='Foreground' Value='#6a6a6a'/>
+      <Setter TargetName='bd' Property='TextElement.Foreground' Value='#6a6a6a'/>
     </Trigger>
   </ControlTemplate.Triggers>
 </ControlTemplate>");
