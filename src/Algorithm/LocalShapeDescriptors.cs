@@ -37,7 +37,7 @@ public static class LocalShapeDescriptors
         var tree = new KdTree3d(points);
         var descriptors = new double[n][];
         var saliency = new double[n];
-        double eps = 2.220446049250313e-16;
+        double eps = LinearAlgebraUtils.Epsilon;
 
         for (int i = 0; i < n; i++)
         {
@@ -307,7 +307,7 @@ public static class LocalShapeDescriptors
                     norm2 += row[d] * row[d];
                 }
                 double norm = Math.Sqrt(norm2);
-                if (norm > 2.220446049250313e-16)
+                if (norm > LinearAlgebraUtils.Epsilon)
                 {
                     for (int d = 0; d < dim; d++) row[d] /= norm;
                 }

@@ -71,9 +71,7 @@ public static class MeshSampling
         // (area nulla) vengono esclusi dal campionamento pesato per area.
         var surface = sourceMesh.DuplicateMesh();
         surface.Faces.ConvertQuadsToTriangles();
-        var (verticesView, normalsView) = VerticesAndNormals(surface);
-        var vertices = verticesView;
-        var normals = normalsView;
+        var (vertices, normals) = VerticesAndNormals(surface);
 
         // After the conversion every face is a triangle, so only A, B and C are read.
         int triangleCount = surface.Faces.Count;
@@ -100,7 +98,7 @@ public static class MeshSampling
                 vertices[faceB[i]] - vertices[faceA[i]],
                 vertices[faceC[i]] - vertices[faceA[i]]).Length;
             areas[i] = area;
-            if (!double.IsNaN(area) && !double.IsInfinity(area) && area > 2.220446049250313e-16)
+            if (!double.IsNaN(area) && !double.IsInfinity(area) && area > LinearAlgebraUtils.Epsilon)
                 valid.Add(i);
         }
 
@@ -156,7 +154,7 @@ public static class MeshSampling
                 na.Z * wa + nb.Z * wb + nc.Z * wc);
             // Opposing vertex normals can cancel out; the face normal from the a, b, c winding is
             // used instead.
-            if (nm.Length <= 2.220446049250313e-16)
+            if (nm.Length <= LinearAlgebraUtils.Epsilon)
             {
                 nm = Vector3d.CrossProduct(pb - pa, pc - pa);
             }
