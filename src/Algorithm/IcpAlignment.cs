@@ -163,11 +163,11 @@ namespace ScanAlignRhino.Algorithm
                 // This RMS reuses this iteration's pairs after the step, with no new nearest
                 // search, so it measures fit to those pairs.
                 double sumSq = 0.0;
-                Matrix<double> Rd = LinearAlgebraUtils.RotationPart(delta);
-                Vector3d td = LinearAlgebraUtils.TranslationPart(delta);
+                Matrix<double> deltaRotation = LinearAlgebraUtils.RotationPart(delta);
+                Vector3d deltaTranslation = LinearAlgebraUtils.TranslationPart(delta);
                 for (int i = 0; i < corr.Count; i++)
                 {
-                    Point3d moved = new Point3d(LinearAlgebraUtils.ApplyRotation(Rd, new Vector3d(corr.SourcePoints[i])) + td);
+                    Point3d moved = new Point3d(LinearAlgebraUtils.ApplyRotation(deltaRotation, new Vector3d(corr.SourcePoints[i])) + deltaTranslation);
                     double dx = moved.X - corr.TargetPoints[i].X;
                     double dy = moved.Y - corr.TargetPoints[i].Y;
                     double dz = moved.Z - corr.TargetPoints[i].Z;
@@ -247,10 +247,10 @@ namespace ScanAlignRhino.Algorithm
 
             // The exact rotation is built from the axis-angle vector, not the linearized matrix,
             // so the step stays rigid.
-            Transform Rquat = LinearAlgebraUtils.RotationFromAxisAngle(rotVec);
+            Transform rotation = LinearAlgebraUtils.RotationFromAxisAngle(rotVec);
             // The step rotates about the same centroid the rows were built around. A different
             // center would shift the translation.
-            Transform delta = LinearAlgebraUtils.RigidDeltaAboutCenter(Rquat, tVec, sourceCentroid);
+            Transform delta = LinearAlgebraUtils.RigidDeltaAboutCenter(rotation, tVec, sourceCentroid);
             return (delta, angle, transL);
         }
 
@@ -300,17 +300,15 @@ namespace ScanAlignRhino.Algorithm
                 Correspondences corr = BuildCorrespondences(transformedSource, transformedNormals, targetSurface, keepFraction, maxDistance, minAbsNormalDot);
                 if (corr.Count < MinCorrespondences) throw new InvalidOperationException(string.Format("ICP punto-piano fase {0}: solo {1} corrispondenze valide. Avvicina manualmente le mesh.", stageNumber, corr.Count));
 
-                var delta = SolvePointToPlaneDelta(corr.SourcePoints, corr.TargetPoints, corr.TargetNormals, maxRotationRadians, maxTranslation);
-                Transform delt = delta.Item1;
-                double angle = delta.Item2, trans = delta.Item3;
-                total = delt * total;
+                var (delta, angle, trans) = SolvePointToPlaneDelta(corr.SourcePoints, corr.TargetPoints, corr.TargetNormals, maxRotationRadians, maxTranslation);
+                total = delta * total;
 
                 double sumSq = 0.0;
                 // The RMS is the point distance to the matched points, not the plane residual
                 // being minimized, so sliding along flat areas can leave it high.
                 for (int i = 0; i < corr.Count; i++)
                 {
-                    Point3d moved = delt * corr.SourcePoints[i];
+                    Point3d moved = delta * corr.SourcePoints[i];
                     double dx = moved.X - corr.TargetPoints[i].X;
                     double dy = moved.Y - corr.TargetPoints[i].Y;
                     double dz = moved.Z - corr.TargetPoints[i].Z;
@@ -351,9 +349,7 @@ namespace ScanAlignRhino.Algorithm
 
             for (int i = 0; i < transformed.Length; i++)
             {
-                Point3d ignoredPoint; Vector3d ignoredNormal; double distance;
-                targetSurface.Nearest(transformed[i], out ignoredPoint, out ignoredNormal, out distance);
-                distances[i] = distance;
+                targetSurface.Nearest(transformed[i], out _, out _, out distances[i]);
             }
             // With no samples, every figure is infinite and the count is 0, so no division by zero
             // happens.
