@@ -212,10 +212,10 @@ namespace ScanAlignRhino.Algorithm
 
                 var moving = selected.Select(i => transformedPoints[i]).ToArray();
                 var fixedPoints = selected.Select(i => hits[i]).ToArray();
-                var weights = new double[moving.Length];
+                var residuals = new double[moving.Length];
                 for (int i = 0; i < moving.Length; i++)
-                    weights[i] = fixedPoints[i].DistanceTo(moving[i]);
-                double[] robustWeights = LinearAlgebraUtils.RobustWeights(weights);
+                    residuals[i] = fixedPoints[i].DistanceTo(moving[i]);
+                double[] robustWeights = LinearAlgebraUtils.RobustWeights(residuals);
 
                 var delta = LinearAlgebraUtils.BestFitRigid(moving, fixedPoints, robustWeights);
                 // delta was fitted on already transformed points, so it must be applied after the
@@ -234,9 +234,9 @@ namespace ScanAlignRhino.Algorithm
 
         /// <summary>
         /// Coarse alignment from principal axes. The second value returned is the best symmetric
-        /// trimmed RMS, not a distance between centroids.
+        /// trimmed RMS.
         /// </summary>
-        public static (Transform Matrix, double CentroidDistance) PcaPrealign(
+        public static (Transform Matrix, double TrimmedRms) PcaPrealign(
             Point3d[] sourcePoints,
             Point3d[] targetPoints,
             Random rng,
@@ -263,11 +263,11 @@ namespace ScanAlignRhino.Algorithm
                 (MathNet.Numerics.LinearAlgebra.Double.DenseMatrix.CreateIdentity(3), null)
             };
 
-            foreach (var sign in LinearAlgebraUtils.SignedPermutationRotations())
+            foreach (var signedPermutation in LinearAlgebraUtils.SignedPermutationRotations())
             {
                 // Each signed permutation gives a rotation that maps source principal axes onto
                 // target axes. This covers the sign and order ambiguity of the eigenvectors.
-                var rotation = targetVectors * sign * sourceVectors.Transpose();
+                var rotation = targetVectors * signedPermutation * sourceVectors.Transpose();
                 candidates.Add((rotation, null));
             }
 
@@ -342,15 +342,15 @@ namespace ScanAlignRhino.Algorithm
             progress?.Invoke(4.0, "Campionamento delle superfici");
 
             progress?.Invoke(12.0, "Calcolo delle caratteristiche locali");
-            var (sourceDescriptors, sourceScales) = LocalShapeDescriptors.ComputeDescriptors(sourcePoints, sourceNormals, settings.FeatureNeighbors);
+            var (sourceDescriptors, sourceSaliency) = LocalShapeDescriptors.ComputeDescriptors(sourcePoints, sourceNormals, settings.FeatureNeighbors);
 
-            var (targetDescriptors, targetScales) = LocalShapeDescriptors.ComputeDescriptors(targetPoints, targetNormals, settings.FeatureNeighbors);
+            var (targetDescriptors, targetSaliency) = LocalShapeDescriptors.ComputeDescriptors(targetPoints, targetNormals, settings.FeatureNeighbors);
 
             var (srcIdx, tgtIdx, matchQuality) = LocalShapeDescriptors.MatchLocalDescriptors(
                 sourceDescriptors,
                 targetDescriptors,
-                sourceScales,
-                targetScales,
+                sourceSaliency,
+                targetSaliency,
                 settings.FeatureMatchRatio,
                 settings.FeatureMinMatches,
                 settings.FeatureMaxMatches);

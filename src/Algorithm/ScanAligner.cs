@@ -120,7 +120,7 @@ namespace ScanAlignRhino.Algorithm
         private static Transform PcaPose(Point3d[] sourcePoints, Point3d[] targetPoints, Random rng, AlignmentSettings settings, Action<double, string> progress)
         {
             var pca = RansacRegistration.PcaPrealign(sourcePoints, targetPoints, rng, settings.PcaScoreSourcePoints, settings.PcaScoreTargetPoints);
-            progress?.Invoke(70.0, string.Format("Posa dagli assi principali: RMS {0:G4}", pca.CentroidDistance));
+            progress?.Invoke(70.0, string.Format("Posa dagli assi principali: RMS {0:G4}", pca.TrimmedRms));
             return pca.Matrix;
         }
     }
