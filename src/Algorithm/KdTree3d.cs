@@ -156,7 +156,7 @@ namespace ScanAlignRhino.Algorithm
                     _items[_count] = (index, distance);
                     _count++;
                     if (_count == _capacity) BuildHeap();
-                    else if (_count > 1) SiftUpLinear();
+                    else if (_count > 1) SortDescending();
                 }
                 else if (distance < _items[0].distance)
                 {
@@ -170,7 +170,7 @@ namespace ScanAlignRhino.Algorithm
             /// Before the heap fills, a descending sort keeps the worst at index 0. A descending
             /// array is already a valid max-heap when BuildHeap runs.
             /// </summary>
-            private void SiftUpLinear()
+            private void SortDescending()
             {
                 Array.Sort(_items, 0, _count, System.Collections.Generic.Comparer<(int index, double distance)>.Create((a, b) => b.distance.CompareTo(a.distance)));
             }

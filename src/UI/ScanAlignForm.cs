@@ -380,8 +380,8 @@ namespace ScanAlignRhino.UI
 
             // Geometry and the source id are read on the UI thread before the run starts. The
             // worker only sees these captured values, never the form fields.
-            Rhino.Geometry.GeometryBase targetGeometry = _targetRef.Geometry();
-            Rhino.Geometry.GeometryBase sourceGeometry = _sourceRef.Geometry();
+            GeometryBase targetGeometry = _targetRef.Geometry();
+            GeometryBase sourceGeometry = _sourceRef.Geometry();
             Guid sourceIdBefore = _currentSourceId.Value;
 
             try
@@ -408,7 +408,7 @@ namespace ScanAlignRhino.UI
 
                 // A duplicate is transformed so the document object is changed only through the
                 // replace call.
-                Rhino.Geometry.GeometryBase transformedGeometry = obj.Geometry.Duplicate();
+                GeometryBase transformedGeometry = obj.Geometry.Duplicate();
                 transformedGeometry.Transform(result.Matrix);
 
                 // The replace sits inside one undo record, so a single Undo in Rhino reverts the
@@ -473,7 +473,7 @@ namespace ScanAlignRhino.UI
                 return;
             }
 
-            Rhino.Geometry.GeometryBase restoredGeometry = obj.Geometry.Duplicate();
+            GeometryBase restoredGeometry = obj.Geometry.Duplicate();
             restoredGeometry.Transform(inverse);
 
             uint undoSerial = doc.BeginUndoRecord("Ripristina allineamento scansioni (ScanAlign)");
