@@ -74,7 +74,7 @@ namespace ScanAlignRhino.Algorithm
         /// with agreeing normals. RMS covers only the closest keepQuantile share of those inliers,
         /// so a few borderline inliers do not dominate it.
         /// </summary>
-        private static (int Count, double SortedRms, double NormalDot) CandidateScore(
+        private static (int Count, double TrimmedRms, double NormalDot) CandidateScore(
             Transform matrix,
             Point3d[] sourcePoints,
             Vector3d[] sourceNormals,
@@ -116,8 +116,8 @@ namespace ScanAlignRhino.Algorithm
             double sumSquared = 0.0;
             for (int i = 0; i < keep; i++)
                 sumSquared += sortedDistances[i] * sortedDistances[i];
-            double sortedRms = Math.Sqrt(sumSquared / keep);
-            return (count, sortedRms, normalScore / count);
+            double trimmedRms = Math.Sqrt(sumSquared / keep);
+            return (count, trimmedRms, normalScore / count);
         }
 
         /// <summary>
@@ -439,7 +439,7 @@ namespace ScanAlignRhino.Algorithm
                 // above these guesses.
                 AppendDistinctCandidate(
                     candidates,
-                    new RansacScore(quality.Count, 0, -quality.SortedRms, quality.NormalDot),
+                    new RansacScore(quality.Count, 0, -quality.TrimmedRms, quality.NormalDot),
                     initialGuess,
                     targetDiagonal,
                     settings.FeatureRansacTopCandidates);
@@ -531,7 +531,7 @@ namespace ScanAlignRhino.Algorithm
 
                 AppendDistinctCandidate(
                     candidates,
-                    new RansacScore(quality.Count, pairInliers, -quality.SortedRms, quality.NormalDot),
+                    new RansacScore(quality.Count, pairInliers, -quality.TrimmedRms, quality.NormalDot),
                     candidate,
                     targetDiagonal,
                     settings.FeatureRansacTopCandidates);
@@ -578,7 +578,7 @@ namespace ScanAlignRhino.Algorithm
                     inlierDistance,
                     settings.FeatureMinNormalDot,
                     keepQuantile: 0.95);
-                var current = new SurfaceScore(quality.Count, -quality.SortedRms, quality.NormalDot);
+                var current = new SurfaceScore(quality.Count, -quality.TrimmedRms, quality.NormalDot);
                 if (current.CompareTo(bestScore) > 0)
                 {
                     bestScore = current;
