@@ -18,9 +18,11 @@ namespace ScanAlignRhino.Tests
 
         static double MaxDistance(Mesh a, GeometryBase b) => a.Vertices.Zip(((Mesh)b).Vertices, (p, q) => p.DistanceTo(q)).Max();
 
-        static HostSession Picked()
+        static HostSession Picked() => Picked(new HostSession(Target(), Source()));
+
+        /// <summary>Picks object 1 as TARGET and 2 as SOURCE, and chooses the fast preset.</summary>
+        static HostSession Picked(HostSession s)
         {
-            var s = new HostSession(Target(), Source());
             s.Pick(true, "1");
             s.Pick(false, "2");
             s.Click("PresetVeloce");
@@ -111,12 +113,9 @@ namespace ScanAlignRhino.Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "t.obj"), Obj(Target()));
             File.WriteAllText(Path.Combine(dir, "s.obj"), Obj(Source()));
-            using var s = new HostSession(
+            using var s = Picked(new HostSession(
                 RhinoHost.Host.ReadObj("brep:" + Path.Combine(dir, "t.obj")),
-                RhinoHost.Host.ReadObj("extrusion:" + Path.Combine(dir, "s.obj")));
-            s.Pick(true, "1");
-            s.Pick(false, "2");
-            s.Click("PresetVeloce");
+                RhinoHost.Host.ReadObj("extrusion:" + Path.Combine(dir, "s.obj"))));
             string status = s.Align();
             var brep = Assert.IsType<Brep>(s.Geometry(2));
             Assert.Equal(2, brep.FaceMeshes.Count);
@@ -168,10 +167,7 @@ namespace ScanAlignRhino.Tests
             using var s = new HostSession(Target(), Source());
             Assert.Equal("Stato: seleziona target e source prima di allineare.", s.Align());
 
-            s.Pick(true, "1");
-            s.Pick(false, "2");
-            s.Click("PresetVeloce");
-            s.Align();
+            Picked(s).Align();
             // A language switch during the next run and after its failure shows that run, not the last result.
             s.Click("AlignButton");
             s.Click("EN");
